@@ -1,0 +1,11 @@
+using UnityEngine;
+using UnityEngine.UI;
+using SimpleJSON;
+
+public class SelectionScript : MonoBehaviour
+{
+	public void SelectButton(int type)
+    {
+        urlMessages.Instance.select(type);
+    }
+}
