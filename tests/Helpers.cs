@@ -1,0 +1,80 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Test helpers: fresh data folders, pictures with a "face", runs of the Player.</summary>
+public static class Help
+{
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
+    public static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "timeclock-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>A new GlobalVars (as after a restart) on the given data folder.</summary>
+    public static GlobalVars Restart(string dataDir)
+    {
+        Application.persistentDataPath = dataDir;
+        UnityEngine.Object.Destroy(GlobalVars.Instance.gameObject);
+        return GlobalVars.Instance;
+    }
+
+    public static void RunCoroutine(IEnumerator routine)
+    {
+        while (routine.MoveNext()) { }
+    }
+
+    /// <summary>
+    /// A plain background with a square of side size at (x, y) from the bottom-left, patterned by
+    /// seed: the face engine stand-in takes the square for a face, and another seed for another person.
+    /// </summary>
+    public static Texture2D Picture(int width, int height, int x, int y, int size, int seed)
+    {
+        var tex = new Texture2D(width, height);
+        var px = new Color32[width * height];
+        var rnd = new System.Random(seed);
+        var cells = new Color32[8 * 8];
+        for (int i = 0; i < cells.Length; i++) cells[i] = new Color32((byte)rnd.Next(0, 90), (byte)rnd.Next(0, 90), (byte)rnd.Next(0, 90), 255);
+        for (int j = 0; j < height; j++)
+            for (int i = 0; i < width; i++)
+            {
+                bool inside = i >= x && i < x + size && j >= y && j < y + size;
+                px[j * width + i] = inside ? cells[(j - y) * 8 / size * 8 + (i - x) * 8 / size] : new Color32(200, 220, 240, 255);
+            }
+        tex.SetPixels32(px);
+        return tex;
+    }
+
+    public static string SaveJpg(Texture2D tex, string path)
+    {
+        File.WriteAllBytes(path, tex.EncodeToJPG(90));
+        return path;
+    }
+
+    /// <summary>Runs the Player on a scene with the given commands; returns what it printed and its exit code.</summary>
+    public static (string output, int code) Player(string scene, string commands, params (string, string)[] settings)
+    {
+        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "Player/bin", config, "net10.0/Player.dll")}\" {scene}")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        foreach (var (name, value) in settings) start.Environment[name] = value;
+        using Process p = Process.Start(start);
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginErrorReadLine();
+        p.StandardInput.Write(commands);
+        p.StandardInput.Close();
+        string output = p.StandardOutput.ReadToEnd();
+        if (!p.WaitForExit(300_000)) p.Kill(true);
+        return (output, p.ExitCode);
+    }
+}
