@@ -402,7 +402,7 @@ public class urlMessages : MonoBehaviour
                                         GlobalVars.Instance.RemoveEmployee(empDel);
                                         for (int i = 0; i < nDelete; i++)
                                         {
-                                            GlobalVars.Instance.DeleteImage(empDel, nDelete);
+                                            GlobalVars.Instance.DeleteImage(empDel, i + 1);
                                         }
                                     }
                                     else

@@ -27,6 +27,17 @@ public static class Help
         return GlobalVars.Instance;
     }
 
+    /// <summary>Runs frames of the engine in this process until done() holds, 15 s at most.</summary>
+    public static void Frames(Func<bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.Elapsed.TotalSeconds < 15)
+        {
+            PlayerLoop.Frame();
+            System.Threading.Thread.Sleep(10);
+        }
+    }
+
     public static void RunCoroutine(IEnumerator routine)
     {
         while (routine.MoveNext()) { }
