@@ -73,19 +73,58 @@ public static class Help
     /// <summary>Runs the Player on a scene with the given commands; returns what it printed and its exit code.</summary>
     public static (string output, int code) Player(string scene, string commands, params (string, string)[] settings)
     {
+        using var player = new PlayerSession(scene, settings);
+        player.Send(commands);
+        return player.Finish();
+    }
+}
+
+/// <summary>A running Player: commands are sent as the test goes, what it prints is read as it comes.</summary>
+public sealed class PlayerSession : IDisposable
+{
+    private readonly Process process;
+    private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+    public PlayerSession(string scene, params (string, string)[] settings)
+    {
         string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "Player/bin", config, "net10.0/Player.dll")}\" {scene}")
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Help.Root, "Player/bin", config, "net10.0/Player.dll")}\" {scene}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         foreach (var (name, value) in settings) start.Environment[name] = value;
-        using Process p = Process.Start(start);
-        p.ErrorDataReceived += (_, _) => { };
-        p.BeginErrorReadLine();
-        p.StandardInput.Write(commands);
-        p.StandardInput.Close();
-        string output = p.StandardOutput.ReadToEnd();
-        if (!p.WaitForExit(300_000)) p.Kill(true);
-        return (output, p.ExitCode);
+        process = Process.Start(start);
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    public void Send(string commands) => process.StandardInput.Write(commands);
+
+    /// <summary>Sends the commands and a screen; returns once that screen is printed (or the Player ended).</summary>
+    public string SendAndWait(string commands, int seconds = 120)
+    {
+        int before = Output.Length;
+        Send(commands + "screen\n");
+        var watch = Stopwatch.StartNew();
+        while (!Output.Substring(before).Contains("\n---") && !process.HasExited && watch.Elapsed.TotalSeconds < seconds)
+            System.Threading.Thread.Sleep(50);
+        return Output.Substring(before);
+    }
+
+    public (string output, int code) Finish()
+    {
+        process.StandardInput.Close();
+        if (!process.WaitForExit(300_000)) process.Kill(true);
+        process.WaitForExit();
+        return (Output, process.ExitCode);
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill(true);
     }
 }

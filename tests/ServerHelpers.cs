@@ -85,6 +85,18 @@ public static class Scenario
         return file;
     }
 
+    /// <summary>A camera picture of 640 x 480 with the face of pattern seed (none: 0).</summary>
+    public static string Camera(string dir, int seed) =>
+        Help.SaveJpg(Help.Picture(640, 480, 250, 120, seed == 0 ? 0 : 180, seed), Path.Combine(dir, "camera-" + seed + ".jpg"));
+
+    /// <summary>The device that registered with this server (from its log), for the data file of the next one.</summary>
+    public static JsonObject Device(TestServer server)
+    {
+        string init = server.Log.Split('\n').First(l => l.StartsWith("init "));
+        string Field(string name) => init.Split(' ').First(w => w.StartsWith(name + "=")).Substring(name.Length + 1);
+        return new JsonObject { ["cpuid"] = Field("cpuid"), ["key"] = Field("key"), ["device"] = 1 };
+    }
+
     public static JsonObject Company(JsonObject data) => (JsonObject)data["companies"][0];
 
     /// <summary>Runs the Main scene against the server with a data folder and a device id of its own.</summary>

@@ -8,8 +8,10 @@
 //       "users": [ { "name": "ann", "password": "pw", "type": "admin", "admin": true, "permList": "FF" } ],
 //       "jobs": [ { "id": 1, "name": "Build" } ],
 //       "employees": [ { "empId": 7, "fullName": "Ann", "empNumber": "E7", "empCode": 1234, "code": 0,
-//                        "jobList": [ 1 ], "faces": [ "ann.jpg" ] } ] } ] }
-// A user's type is "admin" or "both" for device rights, anything else for none.
+//                        "jobList": [ 1 ], "faces": [ "ann.jpg" ] } ],
+//       "devices": [ { "cpuid": "123", "key": "REG-...", "device": 1 } ] } ] }
+// A user's type is "admin" or "both" for device rights, anything else for none. A job code is valid
+// when it is one of the company's jobs and, without a jobs project, in the employee's job list.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,7 +47,7 @@ public static class Server
         public JsonObject settings, users;
         public List<(int id, string name)> jobs;
         public Dictionary<int, Employee> employees;
-        public List<Device> devices = new List<Device>();
+        public List<Device> devices;
     }
 
     private static readonly Dictionary<int, Company> companies = new Dictionary<int, Company>();
@@ -77,6 +79,7 @@ public static class Server
                     jobList = (e["jobList"]?.AsArray() ?? new JsonArray()).Select(j => (int)j).ToList(),
                     faces = (e["faces"]?.AsArray() ?? new JsonArray()).Select(f => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dataDir, (string)f)))).ToList(),
                 }).ToDictionary(e => e.empId),
+                devices = (c["devices"]?.AsArray() ?? new JsonArray()).Select(d => new Device { cpuid = (string)d["cpuid"], key = (string)d["key"], device = (int)d["device"] }).ToList(),
             };
 
         var listener = new HttpListener();
@@ -244,7 +247,7 @@ public static class Server
         if (code != "")
         {
             bool jobsProject = ((int?)company.settings["jobsProject"] ?? 0) == 1;
-            if (!int.TryParse(code, out int c) || !(jobsProject ? company.jobs.Any(j => j.id == c) : emp.jobList.Contains(c))) return Status(WrongCode);
+            if (!int.TryParse(code, out int c) || !company.jobs.Any(j => j.id == c) || !(jobsProject || emp.jobList.Contains(c))) return Status(WrongCode);
         }
         emp.lastClock = when;
         clocks.Add($"{emp.empId} {when:HH:mm:ss} {code}");
