@@ -39,7 +39,7 @@ public static class Program
             if (words.Length == 0) continue;
             string rest = words.Length > 1 ? words[1] : "";
             try { code = Run(words[0], rest); }
-            catch (Exception e) { Console.WriteLine("error: " + line + ": " + e.Message); code = 1; }
+            catch (Exception e) { Console.WriteLine("error: " + line + ": " + (e.InnerException ?? e)); code = 1; }
         }
         if (PlayerLoop.quitting) Console.WriteLine("Application quit");
         Console.Out.Flush();
@@ -63,6 +63,7 @@ public static class Program
                 Console.WriteLine("until: \"" + text + "\" not shown after " + limit + " s");
                 return 1;
             case "click":
+                PlayerLoop.Frame();
                 Active(rest).GetComponent<Button>().onClick.Invoke();
                 break;
             case "type":
@@ -78,7 +79,7 @@ public static class Program
                 WebCamTexture.Show(pc.Length > 1 ? int.Parse(pc[0]) : 0, file == "none" ? null : Path.GetFullPath(file));
                 break;
             case "screen":
-                Console.WriteLine("--- screen ---");
+                Console.WriteLine("--- screen ---" + (LockManager.isLocked ? " (pinned)" : ""));
                 foreach (GameObject go in PlayerLoop.Roots.ToList()) Print(go, go.name);
                 Console.WriteLine("---");
                 return 0;

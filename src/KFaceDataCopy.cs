@@ -89,10 +89,11 @@ public class KFaceDataCopy : MonoBehaviour
 
             FileInfo fi = new FileInfo(dstFilename);
 
-            // A missing or zero-length target file makes the coroutine wait one frame before
-            // moving on.
+            // A missing or zero-length target file is copied from its streaming-assets path, and
+            // the coroutine waits one frame before moving on.
             if (!File.Exists(dstFilename) || fi.Length <= 0)
             {
+                File.WriteAllBytes(dstFilename, File.ReadAllBytes(fileNode.path));
                 yield return null;
             }
         }

@@ -41,6 +41,7 @@ public class ListBox : MonoBehaviour
     private void addItem(string title, int id)
     {
         GameObject entry = Instantiate(item);
+        entry.name = title;
         entry.transform.SetParent(list.transform, false);
         entry.SetActive(true);
         entry.GetComponent<SetButton>().setValues(title, id.ToString(), ids.Count, this);

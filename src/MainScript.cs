@@ -1507,7 +1507,7 @@ public class MainScript : MonoBehaviour {
     {
 
         // Admin test only
-        if (GlobalVars.Instance.adminPanelActive > 0)
+        if (GlobalVars.Instance.adminPanelActive > 0 && timestamp == 0)
         {
             string s = "Acknowledged!";
             Color32 col = new Color32(0x00, 0xff, 0x00, 0xff);

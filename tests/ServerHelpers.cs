@@ -85,9 +85,9 @@ public static class Scenario
         return file;
     }
 
-    /// <summary>A camera picture of 640 x 480 with the face of pattern seed (none: 0).</summary>
-    public static string Camera(string dir, int seed) =>
-        Help.SaveJpg(Help.Picture(640, 480, 250, 120, seed == 0 ? 0 : 180, seed), Path.Combine(dir, "camera-" + seed + ".jpg"));
+    /// <summary>A camera picture of 640 x 480 with a face of pattern seed (none: 0) and that size.</summary>
+    public static string Camera(string dir, int seed, int size = 180) =>
+        Help.SaveJpg(Help.Picture(640, 480, 250, 120, seed == 0 ? 0 : size, seed), Path.Combine(dir, $"camera-{seed}-{size}.jpg"));
 
     /// <summary>The device that registered with this server (from its log), for the data file of the next one.</summary>
     public static JsonObject Device(TestServer server)

@@ -107,9 +107,9 @@ public class ServerJobTests
         using var server = new TestServer(Scenario.Data(Help.TempDir(), d => Scenario.Company(d)["settings"]["jobsProject"] = 1));
         const string List = "Canvas/Chat-Friends-LightSkin-Popup(Clone)";
         var (output, code) = Scenario.Run(server, Help.TempDir(), Scenario.Registration.Replace("until present face 30", "until Paint 30") +
-            $"screen\nclick {List}/List/Item(Clone)\nwait 1\nscreen\n");
+            $"screen\nclick {List}/List/Build\nwait 1\nscreen\n");
         Assert.Equal(0, code);
-        Assert.Contains($"{List}/List/Item(Clone)/Name \"Build\"", output);
+        Assert.Contains($"{List}/List/Build/Name \"Build\"", output);
         Assert.Contains("Job Name : Build", output);
     }
 
