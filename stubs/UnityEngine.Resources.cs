@@ -58,8 +58,6 @@ namespace UnityEngine
 
     public static class Prefab
     {
-        private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
-
         /// <summary>Builds the root objects of a prefab or scene file; no Awake runs yet.</summary>
         public static List<GameObject> Load(string file)
         {
@@ -108,14 +106,7 @@ namespace UnityEngine
             return go;
         }
 
-        private static Type FindType(string name)
-        {
-            if (!types.TryGetValue(name, out Type t))
-                types[name] = t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
-                    .FirstOrDefault(x => (x.FullName == name || x.Name == name) && typeof(Component).IsAssignableFrom(x))
-                    ?? throw new TypeLoadException("No component type " + name);
-            return t;
-        }
+        private static Type FindType(string name) => PlayerLoop.FindType(name, typeof(Component));
 
         private static void Set(Component comp, string field, JsonElement v)
         {

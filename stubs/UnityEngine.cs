@@ -102,12 +102,8 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name)
+        public GameObject(string name) : this(name, false)
         {
-            this.name = name;
-            transform = new RectTransform();
-            transform.attach(this);
-            components.Add(transform);
             if (!PlayerLoop.Loading) PlayerLoop.AddRoot(this);
         }
 
@@ -173,7 +169,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Dictionary<object, object> map, RectTransform parent)
         {
-            var copy = new GameObject(name, false) { active = active };
+            var copy = new GameObject(name, true) { active = active };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.CopyFrom(transform);
@@ -189,7 +185,8 @@ namespace UnityEngine
             return copy;
         }
 
-        private GameObject(string name, bool register)
+        /// <summary>An object that is not put into the scene (yet): part of a copy.</summary>
+        private GameObject(string name, bool copy)
         {
             this.name = name;
             transform = new RectTransform();
@@ -344,7 +341,7 @@ namespace UnityEngine
             if (ended || played < clipLength) return;
             ended = true;
             foreach (string b in behaviours)
-                ((StateMachineBehaviour)Activator.CreateInstance(PlayerLoop.FindType(b))).OnStateEnter(this, new AnimatorStateInfo(), 0);
+                ((StateMachineBehaviour)Activator.CreateInstance(PlayerLoop.FindType(b, typeof(StateMachineBehaviour)))).OnStateEnter(this, new AnimatorStateInfo(), 0);
         }
     }
 
@@ -447,9 +444,17 @@ namespace UnityEngine
             return root.transform.Find(parts[1])?.gameObject;
         }
 
-        public static Type FindType(string name) =>
-            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
-            ?? throw new TypeLoadException("No type " + name);
+        private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+
+        /// <summary>A type deriving from baseType by its full or its short name (scenes and prefabs name them so).</summary>
+        public static Type FindType(string name, Type baseType)
+        {
+            if (!types.TryGetValue(name, out Type t))
+                types[name] = t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+                    .FirstOrDefault(x => (x.FullName == name || x.Name == name) && baseType.IsAssignableFrom(x))
+                    ?? throw new TypeLoadException("No type " + name);
+            return t;
+        }
 
         public static void KeyDown(KeyCode key) => Input.down.Add(key);
 
