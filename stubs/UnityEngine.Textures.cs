@@ -10,7 +10,7 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
 
     public class Texture : Object
@@ -116,10 +116,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, name = texture?.name };
+            new Sprite { texture = texture, name = texture?.name };
     }
 
     public class RenderTexture : Texture

@@ -42,7 +42,6 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public static class Mathf
@@ -359,7 +358,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
+    public enum RuntimePlatform { Android = 11, LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -387,8 +386,6 @@ namespace UnityEngine
     {
         public static float dpi => 0;
         public static int sleepTimeout { get; set; }
-        public static int width => 1280;
-        public static int height => 800;
     }
 
     public static class SystemInfo
@@ -398,7 +395,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Plus = 43,
+        Backspace = 8, Tab = 9, Escape = 27, Space = 32, Plus = 43,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         Delete = 127, Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
         KeypadPlus = 270
