@@ -163,7 +163,6 @@ namespace UnityEngine
                 foreach (Component c in go.components) c.destroyed = true;
             }
             transform.SetParent(null);
-            PlayerLoop.roots.Remove(this);
         }
 
         internal GameObject CloneTree(Dictionary<object, object> map, RectTransform parent)
@@ -266,15 +265,13 @@ namespace UnityEngine
             }
             return t;
         }
-
-        internal void CopyFrom(Transform o) { localScale = o.localScale; localPosition = o.localPosition; }
     }
 
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta = new Vector2(100, 100);
         public Rect rect => new Rect(-sizeDelta.x / 2, -sizeDelta.y / 2, sizeDelta.x, sizeDelta.y);
-        internal new void CopyFrom(Transform o) { base.CopyFrom(o); sizeDelta = ((RectTransform)o).sizeDelta; }
+        internal void CopyFrom(RectTransform o) { localScale = o.localScale; localPosition = o.localPosition; sizeDelta = o.sizeDelta; }
     }
 
     public class Behaviour : Component

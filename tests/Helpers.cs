@@ -12,6 +12,10 @@ public static class Help
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
 
+    /// <summary>The built program of a project folder, in the configuration that these tests were built in.</summary>
+    public static string Built(string project, string dll) =>
+        Path.Combine(Root, project, "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0", dll);
+
     public static string TempDir()
     {
         string dir = Path.Combine(Path.GetTempPath(), "timeclock-tests", Guid.NewGuid().ToString("N"));
@@ -87,8 +91,7 @@ public sealed class PlayerSession : IDisposable
 
     public PlayerSession(string scene, params (string, string)[] settings)
     {
-        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Help.Root, "Player/bin", config, "net10.0/Player.dll")}\" {scene}")
+        var start = new ProcessStartInfo("dotnet", $"\"{Help.Built("Player", "Player.dll")}\" {scene}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };

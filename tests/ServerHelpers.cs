@@ -19,8 +19,7 @@ public sealed class TestServer : IDisposable
     {
         if (port == 0) port = FreePort();
         Url = "http://127.0.0.1:" + port;
-        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(Help.Root, "stubs/Server/bin", config, "net10.0/Server.dll")}\" --port {port} --data \"{dataFile}\"")
+        var start = new ProcessStartInfo("dotnet", $"\"{Help.Built("stubs/Server", "Server.dll")}\" --port {port} --data \"{dataFile}\"")
         {
             RedirectStandardOutput = true, RedirectStandardError = true,
         };

@@ -130,8 +130,8 @@ public static class Server
 
         if (action == "login")
         {
-            JsonNode user = company?.users[Decode(field("username"))];
-            if (user == null || (string)user["password"] != Decode(field("password"))) return Status(PassInvalid);
+            JsonNode user = User(company, field);
+            if (user == null) return Status(PassInvalid);
             string type = (string)user["type"];
             if (type != "admin" && type != "both") return Status(PassNoAuth);
             var answer = new JsonObject { ["status"] = 1, ["type"] = type, ["company"] = company.id };
@@ -176,14 +176,21 @@ public static class Server
                 company.checksum++;
                 return new JsonObject { ["status"] = status, ["time"] = emp.time, ["code"] = emp.code, ["face"] = emp.faces.Count, ["checksum"] = company.checksum }.ToJsonString();
             case "admin":
-                JsonNode user = company.users[Decode(field("username"))];
-                if (user == null || (string)user["password"] != Decode(field("password"))) return Status(PassInvalid);
+                JsonNode user = User(company, field);
+                if (user == null) return Status(PassInvalid);
                 if (!((bool?)user["admin"] ?? false)) return Status(PassNoAuth);
                 return new JsonObject { ["status"] = 1, ["permList"] = (string)user["permList"] ?? "" }.ToJsonString();
             case "updateApp":
                 return new JsonObject { ["status"] = 1, ["dounloadFace"] = new JsonObject { ["urlMac"] = address + installer } }.ToJsonString();
         }
         return Status(0x80000000);
+    }
+
+    /// <summary>The company's user named in the request, when the password is right; otherwise null.</summary>
+    private static JsonNode User(Company company, Func<string, string> field)
+    {
+        JsonNode user = company?.users[Decode(field("username"))];
+        return user != null && (string)user["password"] == Decode(field("password")) ? user : null;
     }
 
     private static string Decode(string base64)
