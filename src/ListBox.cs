@@ -78,7 +78,15 @@ public class ListBox : MonoBehaviour
 
     public void closeBox()
     {
-        GameObject.Find("Canvas").GetComponent<MainScript>().CloseJobsEnroll();
+        MainScript main = GameObject.Find("Canvas").GetComponent<MainScript>();
+        if (GlobalVars.Instance.adminPanelActive > 0)
+        {
+            main.CloseJobsEnroll();
+        }
+        else
+        {
+            main.CloseAdminPanel();
+        }
         GetComponent<Popup>().Close();
     }
 }

@@ -130,13 +130,16 @@ public class AdminTests
     }
 
     [Fact]
-    public void TheJobIsChosenFromTheAdminPanel()
+    public void ClosingTheJobListAtStartClocksAndTheJobIsChosenFromTheAdminPanel()
     {
-        using var server = new TestServer(Scenario.Data(Help.TempDir(), d => Scenario.Company(d)["settings"]["jobsProject"] = 1));
+        string dir = Help.TempDir();
+        using var server = new TestServer(Scenario.Data(dir, d => Scenario.Company(d)["settings"]["jobsProject"] = 1));
         var (output, code) = Scenario.Run(server, Help.TempDir(), Scenario.Registration.Replace("until present face 30", "until Paint 30") +
-            $"click {List}/List/Build\nuntil Job Name : Build 5\n" + Admin() +
+            $"click {List}/Close\nuntil present face 5\ncamera {Scenario.Camera(dir, 1)}\nuntil Acknowledged! 20\n" + Admin() +
+            $"click Canvas/AdminPanel/Job\nuntil Paint 10\nclick {List}/Close\n" +
             $"click Canvas/AdminPanel/Job\nuntil Paint 10\nclick {List}/List/Paint\nuntil Job Name : Paint 5\nuntil - ADMIN MODE - 5\n");
         Assert.True(code == 0, output);
+        Assert.Matches(@"clocked 7 \S+ \r?\n", server.Log);
     }
 
     [Fact]
