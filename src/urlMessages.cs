@@ -161,6 +161,7 @@ public class urlMessages : MonoBehaviour
                 GlobalVars.Instance.localTime = N["localTime"].AsInt;
                 GlobalVars.Instance.isLocalTimeAmPm = false;
             }
+            GlobalVars.Instance.lastTime = Time.realtimeSinceStartup;
                 GlobalVars.Instance.serverTimeStamp = N["time"];
         }
     }
@@ -362,6 +363,7 @@ public class urlMessages : MonoBehaviour
                                 GlobalVars.Instance.localTime = N["localTime"].AsInt;
                                 GlobalVars.Instance.isLocalTimeAmPm = false;
                             }
+                            GlobalVars.Instance.lastTime = Time.realtimeSinceStartup;
 
                             if (pos1 != -1)
                             {

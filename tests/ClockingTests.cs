@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 public class ClockingTests
@@ -94,14 +96,14 @@ public class ClockingTests
     public void TheClockFollowsTheServerAndTheScreenDimsWhenIdle()
     {
         using var server = new TestServer(Scenario.Data(Help.TempDir(), d => Scenario.Company(d)["amPm"] = true));
-        var (output, code) = Scenario.Run(server, Help.TempDir(), Scenario.Registration + "wait 2\nscreen\nwait 60\nscreen\nkey Space\nscreen\n");
-        Assert.True(code == 0, output);
-        int hour = DateTime.Now.Hour % 12 == 0 ? 12 : DateTime.Now.Hour % 12;
-        Assert.Matches($"Canvas/ServerTime \"{hour:00}:\\d\\d:\\d\\d {(DateTime.Now.Hour < 12 ? "AM" : "PM")}\"", output);
-        string[] screens = output.Split("--- screen ---");
-        Assert.Contains("brightness 1", screens[1]);
-        Assert.Contains("brightness 0", screens[2]);
-        Assert.Contains("brightness 1", screens[3]);
+        using var player = new PlayerSession("Main", ("TIMECLOCK_SERVER", server.Url), ("TIMECLOCK_DATA", Help.TempDir()));
+        string shown = player.SendAndWait("wait 10\n" + Scenario.Registration + "wait 2\n");
+        string time = Regex.Match(shown, "Canvas/ServerTime \"(.*)\"").Groups[1].Value;
+        double late = Math.Abs((DateTime.ParseExact(time, "hh:mm:ss tt", CultureInfo.InvariantCulture).TimeOfDay - DateTime.Now.TimeOfDay).TotalSeconds);
+        Assert.True(Math.Min(late, 86400 - late) < 3, shown);
+        Assert.Contains("brightness 1", shown);
+        Assert.Contains("brightness 0", player.SendAndWait("wait 60\n"));
+        Assert.Contains("brightness 1", player.SendAndWait("key Space\n"));
     }
 
     [Fact]
