@@ -90,7 +90,7 @@ public class AdminTests
     {
         string dir = Help.TempDir(), data = Help.TempDir();
         var first = new TestServer(Scenario.Data(dir));
-        using var player = new PlayerSession("Main", ("TIMECLOCK_SERVER", first.Url), ("TIMECLOCK_DATA", data), ("TIMECLOCK_DEVICE_ID", "queue"));
+        using var player = new PlayerSession("Main", Scenario.Settings(first, data));
         player.SendAndWait(Scenario.Registration);
         first.Dispose();
         player.SendAndWait($"camera {Scenario.Camera(dir, 1)}\nuntil Acknowledged! 20\ncamera {Scenario.Camera(dir, 0)}\nwait 4\n");

@@ -76,7 +76,7 @@ public class ClockingTests
         string file = Scenario.Data(dir, d => GiveBobAFace(dir, d));
         string ann = Scenario.Camera(dir, 1), bob = Scenario.Camera(dir, 2), none = Scenario.Camera(dir, 0);
         var first = new TestServer(file);
-        using var player = new PlayerSession("Main", ("TIMECLOCK_SERVER", first.Url), ("TIMECLOCK_DATA", data), ("TIMECLOCK_DEVICE_ID", "offline"));
+        using var player = new PlayerSession("Main", Scenario.Settings(first, data));
         player.SendAndWait(Scenario.Registration);
         first.Dispose();
 
@@ -96,7 +96,7 @@ public class ClockingTests
     public void TheClockFollowsTheServerAndTheScreenDimsWhenIdle()
     {
         using var server = new TestServer(Scenario.Data(Help.TempDir(), d => Scenario.Company(d)["amPm"] = true));
-        using var player = new PlayerSession("Main", ("TIMECLOCK_SERVER", server.Url), ("TIMECLOCK_DATA", Help.TempDir()));
+        using var player = new PlayerSession("Main", Scenario.Settings(server, Help.TempDir()));
         string shown = player.SendAndWait("wait 10\n" + Scenario.Registration + "wait 2\n");
         string time = Regex.Match(shown, "Canvas/ServerTime \"(.*)\"").Groups[1].Value;
         double late = Math.Abs((DateTime.ParseExact(time, "hh:mm:ss tt", CultureInfo.InvariantCulture).TimeOfDay - DateTime.Now.TimeOfDay).TotalSeconds);

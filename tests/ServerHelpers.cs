@@ -98,10 +98,11 @@ public static class Scenario
 
     public static JsonObject Company(JsonObject data) => (JsonObject)data["companies"][0];
 
+    /// <summary>The Player's settings for the Main scene against the server, with a data folder and a device id of its own.</summary>
+    public static (string, string)[] Settings(TestServer server, string data, params (string, string)[] more) =>
+        new[] { ("TIMECLOCK_SERVER", server.Url), ("TIMECLOCK_DATA", data), ("TIMECLOCK_DEVICE_ID", "device-" + Path.GetFileName(data)) }.Concat(more).ToArray();
+
     /// <summary>Runs the Main scene against the server with a data folder and a device id of its own.</summary>
-    public static (string output, int code) Run(TestServer server, string data, string commands, params (string, string)[] more)
-    {
-        var settings = new (string, string)[] { ("TIMECLOCK_SERVER", server.Url), ("TIMECLOCK_DATA", data), ("TIMECLOCK_DEVICE_ID", "device-" + Path.GetFileName(data)) };
-        return Help.Player("Main", commands, settings.Concat(more).ToArray());
-    }
+    public static (string output, int code) Run(TestServer server, string data, string commands, params (string, string)[] more) =>
+        Help.Player("Main", commands, Settings(server, data, more));
 }
