@@ -194,17 +194,12 @@ namespace UnityEngine
 
         private Texture2D Picture()
         {
-            string file = seen[Index];
-            if (file == null)
-            {
-                var grey = new Texture2D(640, 480);
-                Array.Fill(grey.pixels, new Color32(128, 128, 128, 255));
-                return grey;
-            }
+            string file = seen[Index] ?? "";
             if (!cache.TryGetValue(file, out Texture2D tex))
             {
-                tex = new Texture2D(2, 2);
-                tex.LoadImage(File.ReadAllBytes(file));
+                tex = new Texture2D(640, 480);
+                if (file == "") Array.Fill(tex.pixels, new Color32(128, 128, 128, 255));
+                else tex.LoadImage(File.ReadAllBytes(file));
                 cache[file] = tex;
             }
             return tex;
