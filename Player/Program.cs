@@ -112,11 +112,8 @@ public static class Program
         PlayerLoop.FindPath(path) is GameObject go && go.activeInHierarchy ? go : throw new ArgumentException("no active object " + path);
 
     private static System.Collections.Generic.IEnumerable<string> Shown() =>
-        PlayerLoop.Roots.ToList().SelectMany(Tree).Where(g => g.activeInHierarchy)
+        PlayerLoop.AllObjects().Where(g => g.activeInHierarchy)
             .SelectMany(g => new[] { g.GetComponent<Text>()?.text, g.GetComponent<InputField>()?.text }).Where(t => t != null);
-
-    private static System.Collections.Generic.IEnumerable<GameObject> Tree(GameObject go) =>
-        new[] { go }.Concat(ChildList(go).SelectMany(Tree));
 
     private static System.Collections.Generic.IEnumerable<GameObject> ChildList(GameObject go) =>
         Enumerable.Range(0, go.transform.childCount).Select(i => go.transform.GetChild(i).gameObject).ToList();

@@ -428,7 +428,7 @@ namespace UnityEngine
 
         internal static void AddRoot(GameObject go) { if (!roots.Contains(go)) roots.Add(go); }
 
-        internal static IEnumerable<GameObject> AllObjects() => roots.ToList().SelectMany(r => r.SelfAndDescendants());
+        public static IEnumerable<GameObject> AllObjects() => roots.ToList().SelectMany(r => r.SelfAndDescendants());
 
         public static GameObject FindPath(string path)
         {
