@@ -54,7 +54,6 @@ public static class Server
     private static string dataDir, version, installer;
     private static int batchSize;
     private static uint stamp = 100;
-    public static readonly List<string> clocks = new List<string>();
 
     public static void Main(string[] args)
     {
@@ -257,8 +256,7 @@ public static class Server
             if (!int.TryParse(code, out int c) || !company.jobs.Any(j => j.id == c) || !(jobsProject || emp.jobList.Contains(c))) return Status(WrongCode);
         }
         emp.lastClock = when;
-        clocks.Add($"{emp.empId} {when:HH:mm:ss} {code}");
-        Console.WriteLine("clocked " + clocks[clocks.Count - 1]);
+        Console.WriteLine($"clocked {emp.empId} {when:HH:mm:ss} {code}");
         uint status = field("checksum") == company.checksum.ToString() ? 1u : 3u;
         return new JsonObject { ["status"] = status, ["time"] = when.ToString("HH:mm:ss"), ["localTime"] = LocalTime(company) }.ToJsonString();
     }
