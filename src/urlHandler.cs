@@ -60,7 +60,7 @@ public class urlHandler : MonoBehaviour
     private const string ERROR_NONE = "1";
     private const string ERROR_GENERIC = "2147483648"; // INT_MIN to string
     private static bool isCertNotTrusted = false;
-    CertificateHandler certHandler;
+    CustomCertificateHandler certHandler;
 
     private static urlHandler _instance;
 
@@ -135,6 +135,7 @@ public class urlHandler : MonoBehaviour
 
                             if (isCertNotTrusted && _www.certificateHandler != certHandler)
                             {
+                                certHandler.host = new Uri(_url).Host;
                                 _www.certificateHandler = certHandler;
                             }
                             _www.timeout = _timeout;
@@ -226,6 +227,14 @@ public class urlHandler : MonoBehaviour
         }
     }
 
+    bool isUrlBusy
+    {
+        get
+        {
+            return _useState != State.OFF && _useState != State.URL_DONE;
+        }
+    }
+
     public bool isUrlFinished
     {
         get
@@ -250,9 +259,10 @@ public class urlHandler : MonoBehaviour
         if (isClear)
         {
             _useState = State.OFF;   // we don't want to get results more than once
+            clearVars();
         }
-        Debug.Log("GET CUTSOM DATA  --  " + _data.Length);
-        if (_data.Length > 0)
+        Debug.Log("GET CUTSOM DATA  --  " + _data?.Length);
+        if (_data != null && _data.Length > 0)
             return _data;
         return null;
     }
@@ -262,8 +272,9 @@ public class urlHandler : MonoBehaviour
         if (isClear)
         {
             _useState = State.OFF;   // we don't want to get results more than once
+            clearVars();
         }
-        if (_text.Length > 0)
+        if (_text != null && _text.Length > 0)
             return _text;
         return null;
     }
@@ -274,6 +285,7 @@ public class urlHandler : MonoBehaviour
         if (isClear)
         {
             _useState = State.OFF;   // we don't want to get results more than once
+            clearVars();
         }
         Debug.Log("WHAT IS IS STATE GET " +_useState);
         return _response;
@@ -281,18 +293,24 @@ public class urlHandler : MonoBehaviour
 
     public void setUrl(string url)
     {
+        if (isUrlBusy)
+            return;
         _url = url;
         _isURLset = true;
     }
 
     public void setPlainJson()
     {
+        if (isUrlBusy)
+            return;
         _isJsonEncode = false;
     }
 
     public bool downloadFile(string saveLoc, string url, string file, int tries = 1, int timeout = 3600)
     {
         Debug.Log("WHERE IS URL BINARY?? - " + url + file);
+        if (isUrlBusy)
+            return false;
          _url = url + file;
         _isURLset = true;
         _saveLoc = saveLoc + file;
@@ -305,11 +323,13 @@ public class urlHandler : MonoBehaviour
     public bool urlGet(string query, int tries = 1, int timeout = 32)
     {
         Debug.Log("WHERE IS URL STATE?? - " + _useState);
-        if (_useState != State.OFF && _useState != State.URL_DONE)
+        if (isUrlBusy)
         {
             return false;
         }
         _isTimedOut = false;
+        _data = null;
+        _text = null;
 
         if (!_isURLset)
         {
@@ -327,12 +347,17 @@ public class urlHandler : MonoBehaviour
 
         createSpinner();
 
+        StopAllCoroutines();   // the loop of the last request still runs until its result is read
         StartCoroutine(UpdateThread());
         return true;
     }
 
     public bool urlPost(System.Collections.Hashtable array, bool isLogin = false, int tries = 1, int timeout = 32)
     {
+        if (isUrlBusy)
+        {
+            return false;
+        }
         _isLogin = isLogin;
         if(isLogin && _guidKey == "guid")
         {
@@ -381,7 +406,7 @@ public class urlHandler : MonoBehaviour
             }
             if (_isFileSave)
             {
-                System.IO.File.WriteAllBytes(_saveLoc, _data);
+                System.IO.File.WriteAllBytes(_saveLoc, _www.downloadHandler.data);
             }
             Destroy(Spinner);
             clearVars();

@@ -317,7 +317,7 @@ public class urlMessages : MonoBehaviour
                     if (urlHandler.Instance.isUrlFinished)
                     {
 
-                        string json = urlHandler.Instance.getTextData(true);
+                        string json = urlHandler.Instance.getTextData(true) ?? "";
                         int pos1 = json.IndexOf("empArray");
 
                         string stemp;

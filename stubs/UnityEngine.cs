@@ -282,6 +282,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
+        public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
     }
 
     public class YieldInstruction { }
@@ -510,6 +511,11 @@ namespace UnityEngine
             coroutines.Add(co);
             Step(co);
             return co;
+        }
+
+        internal static void StopCoroutines(MonoBehaviour owner)
+        {
+            foreach (Coroutine co in coroutines.Where(c => c.owner == owner)) co.done = true;
         }
 
         private static void RunCoroutines(bool endOfFrame)

@@ -124,11 +124,41 @@ public class ServerJobTests
         urlHandler.Instance.urlPost(new System.Collections.Hashtable { ["action"] = "validate" }, false, 1, 10);
         Help.Frames(() => urlHandler.Instance.isUrlFinished);
         Assert.NotEqual("", urlHandler.Instance.errorMessage);
+        Assert.Null(urlHandler.Instance.getByteData(false));
 
         using var server = new TestServer(Scenario.Data(Help.TempDir()), port);
         urlHandler.Instance.gameObject.AddComponent<urlError>().closeWindow();
         Help.Frames(() => server.Log.Contains("action=validate"));
         Assert.Contains("action=validate", server.Log);
+    }
+
+    [Fact]
+    public void ARequestInFlightKeepsItsAddressAndItsAnswer()
+    {
+        using var server = new TestServer(Scenario.Data(Help.TempDir()));
+        UnityEngine.Resources.folder = Path.Combine(Help.Root, "Resources");
+        string dir = Help.TempDir();
+        Help.Restart(Help.TempDir());
+        new UnityEngine.GameObject("Canvas");
+        urlHandler._URL = server.Url;
+        urlHandler.Instance.urlPost(new System.Collections.Hashtable { ["action"] = "validate" }, false, 1, 10);
+
+        Assert.False(urlHandler.Instance.downloadFile(dir + "/", server.Url + "/", "TimeClock-1.09.pkg"));
+        Assert.False(urlHandler.Instance.urlPost(new System.Collections.Hashtable { ["action"] = "jobs" }, false, 1, 10));
+        Help.Frames(() => urlHandler.Instance.isUrlFinished);
+        Assert.Equal(0x80000008, urlHandler.Instance.getJsonData()["status"].AsUInt);
+        Assert.False(File.Exists(Path.Combine(dir, "TimeClock-1.09.pkg")));
+    }
+
+    [Fact]
+    public void WithoutADealerLogoTheDatabaseStillLoads()
+    {
+        using var server = new TestServer(Scenario.Data(Help.TempDir(), d => Scenario.Company(d).Remove("logo")));
+        string data = Help.TempDir();
+        var (output, code) = Scenario.Run(server, data, Scenario.Registration + "wait 2\n");
+        Assert.True(code == 0, output);
+        Assert.Contains("GET /www?www=bio/acme.png -> 404", server.Log);
+        Assert.Equal(new[] { 7, 9 }, Employees(data).Select(e => e.empId).OrderBy(i => i));
     }
 
     [Fact]

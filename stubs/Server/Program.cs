@@ -108,6 +108,7 @@ public static class Server
             ctx.Response.OutputStream.Write(bytes);
             return;
         }
+        if (path != "/bio/face") { Console.WriteLine("POST " + path + " -> 404"); ctx.Response.StatusCode = 404; return; }
         string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
         Dictionary<string, string> form = body.Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
             .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p.Length > 1 ? p[1] : ""));
