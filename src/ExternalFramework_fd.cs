@@ -22,6 +22,7 @@ public class ExternalFramework_fd
     private int camWidth, camHeight;
 
     private byte[] lastTextureFrame;
+    private readonly object frameLock = new object();
 
     private FaceRecognitionResult faceResult;
 
@@ -41,10 +42,13 @@ public class ExternalFramework_fd
     /// <param name="colors">color array from the camera</param>
     public void StartProcessing(int width, int height, Color32[] colors)
     {
-        camWidth = width;
-        camHeight = height;
+        lock (frameLock)
+        {
+            camWidth = width;
+            camHeight = height;
 
-        GetFaceData(colors);
+            GetFaceData(colors);
+        }
 
         // isProcessing is set before Start, so later calls only swap in the new frame instead of
         // starting another thread.
@@ -61,7 +65,15 @@ public class ExternalFramework_fd
 
     public FaceRecognitionResult colorFrame(bool isVertFlipped=false, bool isHorzFlipped = false)
     {
-        return KFaceForUnityExample.color32Frame(ref lastTextureFrame, camWidth, camHeight, isVertFlipped, isHorzFlipped);
+        byte[] frame;
+        int width, height;
+        lock (frameLock)
+        {
+            frame = lastTextureFrame;
+            width = camWidth;
+            height = camHeight;
+        }
+        return KFaceForUnityExample.color32Frame(ref frame, width, height, isVertFlipped, isHorzFlipped);
     }
 
     /// <summary>
@@ -138,6 +150,7 @@ public class ExternalFramework_fd
             tex2D.Apply(false);
 
             encodedText = System.Convert.ToBase64String(tex2D.EncodeToJPG(13));
+            UnityEngine.Object.Destroy(tex2D);
         }
         return encodedText;
     }
@@ -149,8 +162,11 @@ public class ExternalFramework_fd
     /// <returns></returns>
     public FaceRecognitionResult GetFaceData(Color32[] colors)
     {
-        colorSet = colors;
-        KFaceForUnityExample.ConvTexture(ref lastTextureFrame, ref colorSet);
+        lock (frameLock)
+        {
+            colorSet = colors;
+            KFaceForUnityExample.ConvTexture(ref lastTextureFrame, ref colorSet);
+        }
         Synchronize();
         // Returns the worker's latest finished result, which may belong to an earlier frame.
         return faceResult;

@@ -143,6 +143,10 @@ public class KFaceForUnityExample : MonoBehaviour
                         imageIndex++;
                     }
                 }
+                for (; imageIndex < libImages.Length; imageIndex++)
+                {
+                    libImages[imageIndex].texture = unknownLibImg;
+                }
             }
         }
 
@@ -207,7 +211,7 @@ public class KFaceForUnityExample : MonoBehaviour
 
         // Expects one "ID Name" per line, e.g. "id7 Name". Only the first two space-separated
         // tokens count, and lines with fewer are skipped.
-        string[] ls = names.text.Split('\n');
+        string[] ls = names.text.Split('\r', '\n');
 
         foreach (string l in ls)
         {

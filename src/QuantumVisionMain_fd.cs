@@ -102,7 +102,7 @@ public class QuantumVisionMain_fd : MonoBehaviour
     {
         prevText = "";
         // Load saved variables if any
-        currentDeviceIndex = GlobalVars.Instance.persist.camera > -1 ? GlobalVars.Instance.persist.camera : 0;
+        currentDeviceIndex = GlobalVars.Instance.persist.camera > -1 && GlobalVars.Instance.persist.camera < WebCamTexture.devices.Length ? GlobalVars.Instance.persist.camera : 0;
         faceResult.rectNum = 0;
         isCanTakeScreenshot = false;
         ClearProfileVars();
@@ -274,13 +274,13 @@ public class QuantumVisionMain_fd : MonoBehaviour
 
     public void RestartCamera()
     {
+        Destroy(webCamTexture);
          devices = WebCamTexture.devices;
         int deviceCount = devices.Length;
-        // A saved camera index is reused as-is; it is not checked against the current device count
-        // here.
+        // A saved camera index is reused while that device is still there.
         if (deviceCount >= SingleCamDevice)
         {
-            if (GlobalVars.Instance.persist.camera > -1)
+            if (GlobalVars.Instance.persist.camera > -1 && GlobalVars.Instance.persist.camera < deviceCount)
             {
                 currentDeviceIndex = GlobalVars.Instance.persist.camera;
             }
@@ -297,9 +297,9 @@ public class QuantumVisionMain_fd : MonoBehaviour
         else if (deviceCount == NoneCamDevice)
         {
             switchImage = false;
-            // With no device the hint stays hidden and hasCamera is false, so capture and
-            // processing are skipped.
-            cameraNotFoundHint.enabled = false;
+            // With no device the hint shows and hasCamera is false, so capture and processing are
+            // skipped.
+            cameraNotFoundHint.enabled = true;
             hasCamera = false;
 
             webCamTexture = new WebCamTexture();

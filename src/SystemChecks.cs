@@ -37,7 +37,15 @@ public class SystemChecks : MonoBehaviour
     public static bool HasLibpng()
     {
         bool has = true;
-		uint version = png_access_version_number();
+		uint version;
+		try
+		{
+			version = png_access_version_number();
+		}
+		catch (DllNotFoundException)
+		{
+			return false;
+		}
 		Debug.Log("VERSION NUMBER ---- " + version);
 		if (version < 10636)
 		{

@@ -8,13 +8,17 @@ public class TextureScaler {
 		src.Apply(true);
 		
 		Rect texR = new Rect(0, 0, dwidth, dheight);
-		_gpu_scale(src, dwidth, dheight, mode);
+		RenderTexture rtt = _gpu_scale(src, dwidth, dheight, mode);
 		
 		src.Resize(dwidth, dheight);
 		src.ReadPixels(texR, 0, 0, true);
 		src.Apply(true);
+		RenderTexture.active = null;
+		Object.Destroy(rtt);
 
-        return src.GetPixels32();
+        Color32[] scaledColors = src.GetPixels32();
+        Object.Destroy(src);
+        return scaledColors;
 	}
 	
 	//new created code for texture scale
@@ -22,28 +26,33 @@ public class TextureScaler {
     public static Texture2D scaled(Texture2D src, int width, int height, FilterMode mode = FilterMode.Trilinear)
     {
 		Rect texR = new Rect(0, 0, width, height);
-		_gpu_scale(src, width, height, mode);
+		RenderTexture rtt = _gpu_scale(src, width, height, mode);
 		
 		//Get rendered data back to a new texture
 		Texture2D result = new Texture2D(width, height, TextureFormat.ARGB32, true);
 		result.Resize(width, height);
 		result.ReadPixels(texR, 0, 0, true);
+		result.Apply(true);
+		RenderTexture.active = null;
+		Object.Destroy(rtt);
 		return result;
     }
 	
 	public static void scale(Texture2D tex, int width, int height, FilterMode mode = FilterMode.Trilinear)
 	{
 		Rect texR = new Rect(0,0,width,height);
-		_gpu_scale(tex,width,height,mode);
+		RenderTexture rtt = _gpu_scale(tex,width,height,mode);
 		
 		// Update new texture
 		tex.Resize(width,height);
 		tex.ReadPixels(texR, 0, 0, true);
 		tex.Apply(true);	//Remove this if you hate us applying textures for you :)
+		RenderTexture.active = null;
+		Object.Destroy(rtt);
 	}
 
     // Internal unility that renders the source texture into the RTT - the scaling method itself.
-    static void _gpu_scale(Texture2D src, int width, int height, FilterMode fmode)
+    static RenderTexture _gpu_scale(Texture2D src, int width, int height, FilterMode fmode)
     {
         //We need the source texture in VRAM because we render with it
         src.filterMode = fmode;
@@ -62,5 +71,6 @@ public class TextureScaler {
 
         //then Draw a texture of the size of the RTT in pixel space 0,0 to 1,1
         Graphics.DrawTexture(new Rect(0, 0, 1, 1), src);
+        return rtt;
     }
 }

@@ -132,6 +132,7 @@ public class enrollScript : MonoBehaviour {
             }
         }
         Destroy(Spinner);
+        Destroy(_web);
         if (!isFail)
         {
             GameObject.Find("Canvas").GetComponent<MainScript>().AdminSaveEmployee(true);

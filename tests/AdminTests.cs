@@ -127,6 +127,9 @@ public class AdminTests
             ("TIMECLOCK_CAMERAS", "2"));
         Assert.True(code == 0, output);
         Assert.Contains("clocked 7 ", server.Log);
+
+        (output, code) = Scenario.Run(server, data, $"camera 0 {ann}\nuntil tap Camera Button 30\nwait 3\nclick Canvas/CameraButton\nuntil Already processed. 20\n");
+        Assert.True(code == 0, output);
     }
 
     [Fact]

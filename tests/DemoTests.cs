@@ -49,6 +49,7 @@ public class DemoTests
     {
         string data = Help.TempDir();
         Help.Player("DataCopy", "until We are finished! 10\n", ("TIMECLOCK_DATA", data));
+        File.Copy(Path.Combine(data, "FaceLib", "id1", "1.jpg"), Path.Combine(data, "FaceLib", "id1", "2.jpg"));
         var (output, code) = Help.Player("KFace", "wait 0.3\nscreen\nclick Canvas/Next\nscreen\nclick Canvas/Next\nscreen\nclick Canvas/Next\nscreen\n" +
             "click Canvas/Previous\nclick Canvas/Previous\nscreen\nclick Canvas/Previous\nscreen\n", ("TIMECLOCK_DATA", data));
         Assert.True(code == 0, output);
@@ -64,6 +65,7 @@ public class DemoTests
             Assert.Contains("Canvas/TestImage <picture 320x240>", screen);
             Assert.Matches("Canvas/Time \"\\d+\\.\\d\\d s\"", screen);
             Assert.Contains(screen.Contains("UnKnown") ? "Canvas/Library/Image1 <picture 8x8>" : "Canvas/Library/Image1 <picture 250x250>", screen);
+            Assert.Contains(screen.Contains("\"Ann\"") ? "Canvas/Library/Image2 <picture 250x250>" : "Canvas/Library/Image2 <picture 8x8>", screen);
         }
     }
 }

@@ -20,6 +20,12 @@ public class StartTests
     }
 
     [Fact]
+    public void TheLibpngCheckFailsWhereTheLibraryIsMissing()
+    {
+        Assert.False(SystemChecks.HasLibpng());
+    }
+
+    [Fact]
     public void WithoutACameraTryAgainWaitsForOne()
     {
         var (output, code) = Help.Player("Main",
