@@ -171,7 +171,7 @@ public class GlobalVars : MonoBehaviour
             if (File.Exists(gamePath + "register.dat"))
             {
                 BinaryFormatter bf = new BinaryFormatter();
-                FileStream fsReg = File.OpenRead(gamePath + "register.dat");
+                using FileStream fsReg = File.OpenRead(gamePath + "register.dat");
 
                 register = (RegisterClass)bf.Deserialize(fsReg);
                 fsReg.Close();
@@ -274,7 +274,7 @@ public class GlobalVars : MonoBehaviour
         if (File.Exists(gamePath + "employ.dat"))
         {
             BinaryFormatter bf = new BinaryFormatter();
-            FileStream fsReg = File.OpenRead(gamePath + "employ.dat");
+            using FileStream fsReg = File.OpenRead(gamePath + "employ.dat");
 
             employeeDB = (List<EmployeeDataBase>)bf.Deserialize(fsReg);
             fsReg.Close();
@@ -374,7 +374,7 @@ public class GlobalVars : MonoBehaviour
         if (File.Exists(gamePath + "clock.dat"))
         {
             BinaryFormatter bf = new BinaryFormatter();
-            FileStream fsReg = File.OpenRead(gamePath + "clock.dat");
+            using FileStream fsReg = File.OpenRead(gamePath + "clock.dat");
 
             clockLocalData = (List<string>)bf.Deserialize(fsReg);
             fsReg.Close();
@@ -438,6 +438,7 @@ public class GlobalVars : MonoBehaviour
                 listOfJobsObj = new ListOfJobs[maxJobs];
                 listOfJobCount = 0;
             }
+            Array.Resize(ref listOfJobsObj, maxJobs);
 
             for (int j = listOfJobCount; j < maxJobs; j++)
             {
@@ -468,6 +469,7 @@ public class GlobalVars : MonoBehaviour
 				persist = new PersistClass();
                 clearVarsPersist();
 
+                fsReg.Close();
                 File.Delete(gamePath + "persist.dat");
                 File.Delete(gamePath + "employ.dat");
                 File.Delete(gamePath + "clock.dat");
@@ -558,7 +560,7 @@ public class GlobalVars : MonoBehaviour
         
         if (logo != null)
         {
-            FileStream fsLogo = File.Open(gamePath + "logo.dat", FileMode.OpenOrCreate);
+            FileStream fsLogo = File.Open(gamePath + "logo.dat", FileMode.Create);
             fsLogo.Write(logo,0,logo.Length);
             fsLogo.Close();
         }
@@ -631,7 +633,7 @@ public class GlobalVars : MonoBehaviour
         byte[] bytes = image.EncodeToJPG(60);
 
         string filename = fbImage + id + "-" + face + ".jpg";
-        FileStream fs = File.Open(filename, FileMode.OpenOrCreate);
+        FileStream fs = File.Open(filename, FileMode.Create);
         fs.Write(bytes, 0, bytes.Length);
         fs.Close();
 
@@ -647,7 +649,7 @@ public class GlobalVars : MonoBehaviour
         byte[] bytes = Convert.FromBase64String(imageData);
 
         filename = fbImage + id + "-" + face + ".jpg";
-        fs = File.Open(filename, FileMode.OpenOrCreate);
+        fs = File.Open(filename, FileMode.Create);
         fs.Write(bytes, 0, bytes.Length);
         fs.Close();
 

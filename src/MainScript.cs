@@ -847,6 +847,13 @@ public class MainScript : MonoBehaviour {
                             OpenLogin();
                             InfoPanel.Instance.showText("Key-Device Mismatch", "An error occured validating this device, contact your manager.");
                         }
+                        else
+                        {
+                            InfoPanel.Instance.close();
+                            quantum.StartCameraActivity(false);
+                            ContinueAdminMode();
+                            InfoPanel.Instance.showText("Network Error", urlHandler.Instance.errorMessage);
+                        }
                         break;
 
                     case "fetchJobs":

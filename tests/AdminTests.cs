@@ -108,6 +108,11 @@ public class AdminTests
 
         player.SendAndWait(Admin() + "click Canvas/AdminPanel/UpdateDatabase\nwait 3\nuntil - ADMIN MODE - 10\n");
         Assert.Contains(11, Saved<List<GlobalVars.EmployeeDataBase>>(data, "employ.dat").Select(e => e.empId));
+
+        back.Dispose();
+        shown = player.SendAndWait("click Canvas/AdminPanel/UpdateDatabase\nuntil Network Error 20\n");
+        Assert.DoesNotContain("until:", shown);
+        Assert.Contains("- ADMIN MODE -", shown);
     }
 
     [Fact]

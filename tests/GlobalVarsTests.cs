@@ -54,6 +54,19 @@ public class GlobalVarsTests
         Assert.False(g.isHorizonalFlip);
         Assert.True(g.persist.isLogoLoad);
         Assert.Equal(new byte[] { 1, 2, 3 }, g.LoadLogoData());
+
+        g.savePersistData(new byte[] { 4 });
+        Assert.Equal(new byte[] { 4 }, g.LoadLogoData());
+    }
+
+    [Fact]
+    public void TheJobListGrowsWhenTheServerHasMoreJobs()
+    {
+        GlobalVars g = Help.Restart(Help.TempDir());
+        g.createJobMemory(2);
+        g.createJobMemory(3);
+        Assert.Equal(3, g.listOfJobCount);
+        Assert.NotNull(g.listOfJobsObj[2]);
     }
 
     [Fact]

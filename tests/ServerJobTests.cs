@@ -76,12 +76,15 @@ public class ServerJobTests
             d["batchSize"] = 1;
             ((System.Text.Json.Nodes.JsonArray)Scenario.Company(d)["employees"][0]["faces"]).Add("ann2.jpg");
         });
+        Directory.CreateDirectory(Path.Combine(data, "images"));
+        File.WriteAllBytes(Path.Combine(data, "images", "7-1.jpg"), new byte[100_000]);
         using (var server = new TestServer(file))
         {
             var (_, code) = Scenario.Run(server, data, Scenario.Registration);
             Assert.Equal(0, code);
             Assert.Contains("\"status\":4", server.Log);
         }
+        Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "ann.jpg")), File.ReadAllBytes(Path.Combine(data, "images", "7-1.jpg")));
         Assert.Equal(new[] { 7, 9 }, Employees(data).Select(e => e.empId).OrderBy(i => i));
         Assert.Equal("Ann Smith", Employees(data).Single(e => e.empId == 7).fullName);
         foreach (string f in new[] { "7-1.jpg", "7-1.xml", "7-2.jpg", "7-2.xml" })
