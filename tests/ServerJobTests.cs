@@ -12,6 +12,15 @@ public class ServerJobTests
         return (List<GlobalVars.EmployeeDataBase>)new BinaryFormatter().Deserialize(fs);
     }
 
+    /// <summary>A urlHandler in this process, with a canvas for its spinner, that talks to url.</summary>
+    private static void HandlerFor(string url)
+    {
+        UnityEngine.Resources.folder = Path.Combine(Help.Root, "Resources");
+        Help.Restart(Help.TempDir());
+        new UnityEngine.GameObject("Canvas");
+        urlHandler._URL = url;
+    }
+
     [Fact]
     public void LoginRefusesBadPasswordsAndUsersWithoutRights()
     {
@@ -120,10 +129,7 @@ public class ServerJobTests
     public void ClosingTheRetryMessageSendsTheFailedRequestAgain()
     {
         int port = TestServer.FreePort();
-        UnityEngine.Resources.folder = Path.Combine(Help.Root, "Resources");
-        Help.Restart(Help.TempDir());
-        new UnityEngine.GameObject("Canvas");
-        urlHandler._URL = "http://127.0.0.1:" + port;
+        HandlerFor("http://127.0.0.1:" + port);
         urlHandler.Instance.urlPost(new System.Collections.Hashtable { ["action"] = "validate" }, false, 1, 10);
         Help.Frames(() => urlHandler.Instance.isUrlFinished);
         Assert.NotEqual("", urlHandler.Instance.errorMessage);
@@ -139,11 +145,8 @@ public class ServerJobTests
     public void ARequestInFlightKeepsItsAddressAndItsAnswer()
     {
         using var server = new TestServer(Scenario.Data(Help.TempDir()));
-        UnityEngine.Resources.folder = Path.Combine(Help.Root, "Resources");
         string dir = Help.TempDir();
-        Help.Restart(Help.TempDir());
-        new UnityEngine.GameObject("Canvas");
-        urlHandler._URL = server.Url;
+        HandlerFor(server.Url);
         urlHandler.Instance.urlPost(new System.Collections.Hashtable { ["action"] = "validate" }, false, 1, 10);
 
         Assert.False(urlHandler.Instance.downloadFile(dir + "/", server.Url + "/", "TimeClock-1.09.pkg"));
